@@ -6,10 +6,13 @@ using System.Xml.XPath;
 using System.Xml.Schema;
 using System.Drawing;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 
 namespace Nico2RSSReader
 {
     [Serializable]
+    [XmlInclude(typeof(FeedChain))]
     public class MylistFeed
     {
         public string MylistId;
@@ -71,7 +74,7 @@ namespace Nico2RSSReader
     /// <summary>
     /// Here MylistId holds a video id, not a list id.
     /// </summary>
-    class FeedChain : MylistFeed
+    public class FeedChain : MylistFeed
     {
         public override void Check()
         {
@@ -93,14 +96,19 @@ namespace Nico2RSSReader
         private NicoThumbData GetNextFeed(NicoThumbData data)
         {
             string desc = data.Description;
-            // Always returns null, so Chain visits only the first video.
-            return null;
+            // The next part is the video named in the description with the smallest number above
+            // this one's: the digits of all id prefixes count up together as videos are posted.
+            long current = long.Parse(data.VideoId.Substring(2));
+            string next = Regex.Matches(desc, "(?:sm|nm|so)(\\d+)").Cast<Match>()
+                .Where(m => long.Parse(m.Groups[1].Value) > current)
+                .OrderBy(m => long.Parse(m.Groups[1].Value))
+                .Select(m => m.Value).FirstOrDefault();
+            return next == null ? null : NicoAPI.GetThumbDataFromVideoId(next);
         }
 
         public override void FirstCheck()
         {
-            // This info is built but never assigned to MylistInfo, and nothing is added to
-            // CheckedVideoIds.
+            // Nothing is added to CheckedVideoIds, so the first check reports every part.
             RSSFeedInfo info = new RSSFeedInfo();
             NicoThumbData data = NicoAPI.GetThumbDataFromVideoId(MylistId);
             info.Author = "Nico2RSSReader";
@@ -109,6 +117,7 @@ namespace Nico2RSSReader
             info.FeedCount = 1;
             info.Url = "";
             info.Update = DateTime.Now;
+            MylistInfo = info;
         }
     }
 
@@ -142,8 +151,10 @@ namespace Nico2RSSReader
         public void Navigate()
         {
             // Opens the watch page with the shell's default handler for the link, normally the
-            // browser.
-            System.Diagnostics.Process.Start((string.Format("http://nicovideo.jp/watch/{0}", VideoId)));
+            // browser. Mono on Linux opens no link itself, so there the desktop's xdg-open does.
+            string url = string.Format("http://nicovideo.jp/watch/{0}", VideoId);
+            if (Environment.OSVersion.Platform == PlatformID.Unix) System.Diagnostics.Process.Start("xdg-open", url);
+            else System.Diagnostics.Process.Start(url);
         }
 
 

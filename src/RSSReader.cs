@@ -101,13 +101,21 @@ namespace Nico2RSSReader
             OnStartArrival();
             foreach (MylistFeed data in Feeds)
             {
-                data.Check();
+                // A feed that can't be read is logged, and the others are still checked.
+                try
+                {
+                    data.Check();
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(string.Format("{0}: {1}", data.MylistId, ex.Message));
+                }
             }
 
             LastUpdate = DateTime.Now;
             OnEndArrival();
             // Re-armed only here, after all feeds are checked: the first tick is immediate, then
-            // one every 60 seconds. If a feed throws, the timer stays disarmed.
+            // one every 60 seconds.
             timer.Change(0, 60000);
         }
 
