@@ -3,4 +3,4 @@
 set -e
 cd "$(dirname "$0")"
 bash build.sh
-MONO_IOMAP=all dotnet test tests --no-build -nologo
+MONO_IOMAP=all xvfb-run -a dotnet test tests --no-build -nologo
