@@ -99,11 +99,10 @@ namespace Nico2RSSReader
             // The next part is the video named in the description with the smallest number above
             // this one's: the digits of all id prefixes count up together as videos are posted.
             long current = long.Parse(data.VideoId.Substring(2));
-            string next = Regex.Matches(desc, "(?:sm|nm|so)(\\d+)").Cast<Match>()
+            Match next = Regex.Matches(desc, "(?:sm|nm|so)(\\d+)").Cast<Match>()
                 .Where(m => long.Parse(m.Groups[1].Value) > current)
-                .OrderBy(m => long.Parse(m.Groups[1].Value))
-                .Select(m => m.Value).FirstOrDefault();
-            return next == null ? null : NicoAPI.GetThumbDataFromVideoId(next);
+                .OrderBy(m => long.Parse(m.Groups[1].Value)).FirstOrDefault();
+            return next == null ? null : NicoAPI.GetThumbDataFromVideoId(next.Value);
         }
 
         public override void FirstCheck()
