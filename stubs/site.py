@@ -15,19 +15,19 @@ def rfc822(iso):
     return email.utils.format_datetime(datetime.fromisoformat(iso))
 
 
-def mylist_rss(site, videos, mylist):
+def mylist_rss(videos, mylist):
     items = ""
     for entry in mylist.findall("entry"):
         v = videos[entry.get("video")]
-        num = v.get("id")[2:]
         posted = datetime.fromisoformat(v.get("posted")).strftime("%Y年%m月%d日 %H：%M：%S")
+        count = lambda name: "{:,}".format(int(v.get(name)))
         desc = ('<p class="nico-thumbnail"><img alt="%s" src="http://tn.smilevideo.jp/smile?i=%s" width="94" height="70" border="0"/></p>'
                 '<p class="nico-description">%s</p><p class="nico-info"><small><strong class="nico-info-length">%s</strong>｜'
                 '<strong class="nico-info-date">%s</strong> 投稿</small></p><p class="nico-numbers"><small>'
-                '再生：<strong class="nico-numbers-view">{:,}</strong>  コメント：<strong class="nico-numbers-res">{:,}</strong>  '
-                'マイリスト：<strong class="nico-numbers-mylist">{:,}</strong></small></p>').format(
-                    int(v.get("views")), int(v.get("comments")), int(v.get("mylists")))
-        desc = desc % (html.escape(v.get("title")), num, html.escape(v.text or ""), v.get("length"), posted)
+                '再生：<strong class="nico-numbers-view">%s</strong>  コメント：<strong class="nico-numbers-res">%s</strong>  '
+                'マイリスト：<strong class="nico-numbers-mylist">%s</strong></small></p>') % (
+                    html.escape(v.get("title")), v.get("id")[2:], html.escape(v.text or ""), v.get("length"), posted,
+                    count("views"), count("comments"), count("mylists"))
         items += ("<item><title>%s</title><link>http://www.nicovideo.jp/watch/%s</link><pubDate>%s</pubDate>"
                   "<description><![CDATA[%s]]></description></item>") % (escape(v.get("title")), v.get("id"), rfc822(entry.get("added")), desc)
     return ('<rss version="2.0" xmlns:dc="http://purl.org/dc/elements/1.1/"><channel>'
@@ -59,7 +59,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if m:
             mylist = site.find("mylist[@id='%s']" % m.group(1))
             if mylist is not None:
-                status, body = 200, mylist_rss(site, videos, mylist)
+                status, body = 200, mylist_rss(videos, mylist)
         elif path.startswith("/api/getthumbinfo/"):
             status, body = 200, thumb_info(videos.get(path.rsplit("/", 1)[1]))
         data = ('<?xml version="1.0" encoding="utf-8"?>\n' + body).encode("utf-8")
