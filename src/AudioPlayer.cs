@@ -138,8 +138,6 @@ namespace Nico2RSSReader
                 throw new FileNotFoundException(fileName);
             }
 
-            // A name ending in neither .wav nor .mp3 leaves the player uninitialized, and Play
-            // would then fail.
             try
             {
                 if (fileName.EndsWith(".wav", StringComparison.InvariantCultureIgnoreCase))
@@ -157,6 +155,10 @@ namespace Nico2RSSReader
                         InitializeStream(stm, AudioType.MP3);
                     }
                 }
+                else
+                {
+                    throw new NotSupportedException(fileName);
+                }
             }
             catch (Exception ex)
             {
@@ -166,12 +168,17 @@ namespace Nico2RSSReader
             }
         }
 
-        /// <summary>
-        /// Unlike the file constructor, a failure here does not dispose the partly built player.
-        /// </summary>
         public AudioPlayer(Stream stream, AudioType type)
         {
-            InitializeStream(stream, type);
+            try
+            {
+                InitializeStream(stream, type);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         private void InitializeStream(Stream xstream, AudioType type)
