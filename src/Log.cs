@@ -6,7 +6,7 @@ namespace Nico2RSSReader
 {
     class Log
     {
-        private const string LOG_FIELNAME = "log.txt";
+        private const string LOG_FILENAME = "log.txt";
         private const string LOG_FORMAT = "{0} >> {1}";
 
         public static void Write(string log)
@@ -28,7 +28,7 @@ namespace Nico2RSSReader
         {
             get
             {
-                return Path.Combine(Application.StartupPath, LOG_FIELNAME);
+                return Path.Combine(Application.StartupPath, LOG_FILENAME);
             }
         }
 
