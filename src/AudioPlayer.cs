@@ -181,10 +181,9 @@ namespace Nico2RSSReader
             }
         }
 
-        private void InitializeStream(Stream xstream, AudioType type)
+        private void InitializeStream(Stream stream, AudioType type)
         {
             // The caller's stream must support seeking; it is rewound and read fully.
-            Stream stream = xstream;
             stream.Seek(0, SeekOrigin.Begin);
 
             byte[] data = new byte[4096];
