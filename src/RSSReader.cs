@@ -53,7 +53,7 @@ namespace Nico2RSSReader
         public RSSReader()
         {
             timer = new System.Threading.Timer(timerCallback);
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         private void timerCallback(object state)
@@ -87,7 +87,7 @@ namespace Nico2RSSReader
         {
             // Disarming first keeps a tick from starting a second update while this one is still
             // running.
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
             Thread th = new Thread(AsyncUpdate);
             th.Start();
         }
