@@ -14,11 +14,11 @@ namespace Nico2RSSReader
         public DateTime LastUpdate;
         public event System.Action<MylistFeed> AddFeeds;
 
-        public void NoticeAddFeeds(MylistFeed data)
+        public void NoticeAddFeeds(MylistFeed feed)
         {
-            if (AddFeeds != null) AddFeeds(data);
-            data.NewArrival += OnNewArrival;
-            data.ChangeEntryStatus += OnChangeEntryStatus;
+            if (AddFeeds != null) AddFeeds(feed);
+            feed.NewArrival += OnNewArrival;
+            feed.ChangeEntryStatus += OnChangeEntryStatus;
         }
 
         public event System.Action StartArrival;
@@ -99,16 +99,16 @@ namespace Nico2RSSReader
         private void AsyncUpdate()
         {
             OnStartArrival();
-            foreach (MylistFeed data in Feeds)
+            foreach (MylistFeed feed in Feeds)
             {
                 // A feed that can't be read is logged, and the others are still checked.
                 try
                 {
-                    data.Check();
+                    feed.Check();
                 }
                 catch (Exception ex)
                 {
-                    Log.Write(string.Format("{0}: {1}", data.MylistId, ex.Message));
+                    Log.Write(string.Format("{0}: {1}", feed.MylistId, ex.Message));
                 }
             }
 
@@ -147,10 +147,10 @@ namespace Nico2RSSReader
                         reader = (RSSReader)ser.Deserialize(fs);
                         // Subscriptions are not serialized, so each loaded feed is wired back to
                         // this reader here.
-                        foreach (MylistFeed data in reader.Feeds)
+                        foreach (MylistFeed feed in reader.Feeds)
                         {
-                            data.NewArrival += reader.OnNewArrival;
-                            data.ChangeEntryStatus += reader.OnChangeEntryStatus;
+                            feed.NewArrival += reader.OnNewArrival;
+                            feed.ChangeEntryStatus += reader.OnChangeEntryStatus;
                         }
                     }
                 }
