@@ -23,7 +23,7 @@ namespace Nico2RSSReader
         public List<string> CheckedVideoIds = new List<string>();
         public RSSFeedInfo MylistInfo;
 
-        public event System.Action<string, bool> ChangeEntryStatus;
+        public event Action<string, bool> ChangeEntryStatus;
 
         protected void OnChangeEntryStatus(string videoId, bool status)
         {

@@ -12,7 +12,7 @@ namespace Nico2RSSReader
     public class RSSReader
     {
         public DateTime LastUpdate;
-        public event System.Action<MylistFeed> AddFeeds;
+        public event Action<MylistFeed> AddFeeds;
 
         public void NoticeAddFeeds(MylistFeed feed)
         {
@@ -21,21 +21,21 @@ namespace Nico2RSSReader
             feed.ChangeEntryStatus += OnChangeEntryStatus;
         }
 
-        public event System.Action StartArrival;
+        public event Action StartArrival;
 
         public void OnStartArrival()
         {
             if (StartArrival != null) StartArrival();
         }
 
-        public event System.Action EndArrival;
+        public event Action EndArrival;
 
         public void OnEndArrival()
         {
             if (EndArrival != null) EndArrival();
         }
 
-        public event System.Action<string, bool> ChangeEntryStatus;
+        public event Action<string, bool> ChangeEntryStatus;
 
         protected void OnChangeEntryStatus(string videoId, bool status)
         {
@@ -49,7 +49,7 @@ namespace Nico2RSSReader
         public List<MylistFeed> Feeds = new List<MylistFeed>();
         public int SoundVolume = 100;
 
-        public event System.Action ChangeSpan;
+        public event Action ChangeSpan;
         public RSSReader()
         {
             timer = new System.Threading.Timer(timerCallback);
@@ -76,7 +76,7 @@ namespace Nico2RSSReader
             if (ChangeSpan != null) ChangeSpan();
         }
 
-        public event System.Action<string, NicoThumbData> NewArrival;
+        public event Action<string, NicoThumbData> NewArrival;
 
         protected void OnNewArrival(string mylistId, NicoThumbData data)
         {
