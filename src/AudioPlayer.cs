@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using NAudio.Wave;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace Nico2RSSReader
 {

@@ -5,7 +5,6 @@ using System.Web;
 using System.Xml.XPath;
 using System.Xml.Schema;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 

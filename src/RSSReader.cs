@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Windows.Forms;
 using System.Threading;
-using System.Runtime.CompilerServices;
 
 namespace Nico2RSSReader
 {
